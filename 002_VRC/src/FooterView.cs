@@ -3,7 +3,6 @@ using UnityEngine;
 using UnityEngine.UI;
 using System;
 using VRC.PackageManagement.Core;
-using VRC.PackageManagement.Core.Types;
 using VRC.PackageManagement.UI;
 using VRC.Core;
 using VRC.PackageManagement.FSM;

@@ -7,9 +7,7 @@ using UnityEngine;
 using UnityEngine.UI;
 using VRC.PackageManagement.Core;
 using TMPro;
-using VRC.Utilities.Packages;
 using VRC.PackageManagement.UI;
-using VRC.PackageManagement.Core.Types.Packages;
 using Debug = UnityEngine.Debug;
 
 
@@ -18,8 +16,6 @@ using System.Linq;
 using VRC.Core;
 using VRC.PackageManagement;
 using VRC.PackageManagement.FSM;
-using VRC.PackageManagement.Resolvers;
-using VRC.Unity;
 /// <summary>
 /// Project page showing the project's path, name and type, its package list, connection status and
 /// a migration log pop-up, with every button click forwarded as an event.

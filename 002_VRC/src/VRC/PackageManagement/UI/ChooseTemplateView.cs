@@ -5,7 +5,6 @@ using UnityEngine;
 using UnityEngine.UI;
 using VRC.PackageManagement.FSM;
 using VRC.PackageManagement.Templates;
-using VRC.PackageManagement.Utils;
 
 namespace VRC.PackageManagement.UI
 {

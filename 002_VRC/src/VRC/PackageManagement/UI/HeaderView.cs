@@ -64,7 +64,7 @@ namespace VRC.PackageManagement.UI
             // Starts with the update button hidden and no listener attached until an update is
             // reported.
             ShowUpdate(false);
-            Show();
+            Show(true);
         }
 
         /// <summary>

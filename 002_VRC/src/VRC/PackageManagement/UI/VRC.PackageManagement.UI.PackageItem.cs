@@ -5,7 +5,6 @@ using UnityEngine;
 using UnityEngine.UI;
 using VRC.PackageManagement.Core;
 using VRC.PackageManagement.FSM.Controllers.Persistent;
-using VRC.Utilities.Packages;
 
 namespace VRC.PackageManagement.UI
 {

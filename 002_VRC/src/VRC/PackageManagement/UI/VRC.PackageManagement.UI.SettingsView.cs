@@ -7,7 +7,6 @@ using SFB;
 using VRC.PackageManagement.Core;
 using VRC.PackageManagement.FSM;
 using VRC.PackageManagement.FSM.Controllers.Persistent;
-using VRC.Utilities.Packages;
 
 namespace VRC.PackageManagement.UI
 {
@@ -68,7 +67,7 @@ namespace VRC.PackageManagement.UI
             // The logs button opens the folder holding the log file rather than the file itself; a
             // null parent passes null on.
             _logsButton.onClick.AddListener(() => OpenFileLocation(Directory.GetParent(VRCLogger.LogPath)?.FullName));
-            _templatesButton.onClick.AddListener(() => OpenFileLocation(Templates.UserTemplatePath));
+            _templatesButton.onClick.AddListener(() => OpenFileLocation(Templates.Templates.UserTemplatePath));
             #endregion
             _addLocalPackageFolderButton.onClick.AddListener(ShowAddLocalPackagePicker);
             _windowSizeButton0.onClick.AddListener(() => OnWindowSizeSelected(0));

@@ -4,7 +4,6 @@ using VRC.PackageManagement;
 using VRC.PackageManagement.FSM;
 using VRC.PackageManagement.Core;
 using Semver;
-using VRC.PackageManagement.Core.Types;
 using Serilog.Sinks.Unity3D;
 // alias Serilog.Events.LogEventLevel to Level
 using Level = Serilog.Events.LogEventLevel;
