@@ -1,0 +1,20 @@
+using Xunit;
+
+public class StartTests
+{
+    [Fact]
+    public void StartShowsRequirementsWithHeaderAndFooterAndSavesState()
+    {
+        using var app = new AppSession();
+        var screen = app.Do("show");
+        Assert.Contains("requirementsView/", screen);
+        Assert.Contains("headerView/LogoButton", screen);
+        Assert.Contains("footerView/readout/_field", screen);
+        Assert.DoesNotContain("headerView/NavContainer", screen);
+        foreach (var hidden in new[] { "welcomeView", "settingsView", "newOrExistingView", "chooseTemplateView", "manageProjectPackagesView", "docsView", "toolsView", "newProjectSetupView", "modalDialog" })
+        {
+            Assert.DoesNotContain(hidden + "/", screen);
+        }
+        Assert.Equal(8, (int)app.Settings()["lastUIState"]);
+    }
+}
