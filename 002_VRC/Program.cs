@@ -40,7 +40,7 @@ public static class Program
             header.SettingsButton, header.LearnUdonButton, header.LearnAvatarsButton, header.ForumsButton, header.ToolsButton);
         Place(header.curtain.gameObject, header.curtainText);
         var requirements = stateManager.requirementsView;
-        Place(requirements.unityChooseSection, requirements.unityPathField, requirements.unityPathUpdateButton, requirements.unityPathBrowseButton, requirements.unityPathDropdown);
+        Place(requirements.unityChooseSection, requirements.unityPathDropdown);
         Place(requirements.unityInstallSection, requirements.unityInstallHeader, requirements.buttonInstallUnity, requirements.buttonInstallUnityText, requirements.buttonRefreshUnity);
         Place(requirements.gitInstallSection, requirements.buttonInstallGit, requirements.buttonRefreshGit);
         Place(requirements.modalWindow, requirements.modalHeader, requirements.modalText);

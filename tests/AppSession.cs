@@ -151,8 +151,7 @@ public sealed class AppSession : IDisposable
     /// </summary>
     public string Show(double wait, params string[] commands)
     {
-        Do(commands);
-        return Do($"wait {wait}", "show");
+        return Do(commands) + Do($"wait {wait}", "show");
     }
 
     public void Dispose()
