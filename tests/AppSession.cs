@@ -154,6 +154,19 @@ public sealed class AppSession : IDisposable
         return Do(commands) + Do($"wait {wait}", "show");
     }
 
+    /// <summary>
+    /// What `show` prints once it holds text, within the seconds given.
+    /// </summary>
+    public string ShowUntil(string text, double seconds = 15)
+    {
+        var deadline = DateTime.Now.AddSeconds(seconds);
+        while (true)
+        {
+            var screen = Do("wait 0.1", "show");
+            if (screen.Contains(text, StringComparison.Ordinal) || DateTime.Now > deadline) return screen;
+        }
+    }
+
     public void Dispose()
     {
         if (_app != null)

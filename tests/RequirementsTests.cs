@@ -15,11 +15,12 @@ public class RequirementsTests
         Assert.DoesNotContain("unityChooseSection", screen);
         Assert.DoesNotContain("gitInstallSection", screen);
         Assert.DoesNotContain("NavContainer", screen);
-        screen = app.Show(0.4, $"click {Req}unityInstallSection/buttonInstallUnity");
+        app.Do($"click {Req}unityInstallSection/buttonInstallUnity");
+        screen = app.ShowUntil("modalText: \"Downloading");
         Assert.Contains("modalHeader: \"Installing...\"", screen);
         Assert.Contains("modalText: \"Downloading 2019.4.31f1", screen);
         Assert.DoesNotContain("\u001b", screen, System.StringComparison.Ordinal);
-        screen = app.Show(2);
+        screen = app.ShowUntil("welcomeView/introText");
         Assert.DoesNotContain(Req, screen);
         Assert.Contains("welcomeView/introText: \"Welcome to the Creator Companion 1.0.0!", screen);
         Assert.Contains("headerView/NavContainer/ProjectsButton", screen);
