@@ -109,7 +109,7 @@ public class SettingsTests
         view.Refresh(VRC.PackageManagement.Settings.Load(null));
         typeof(SettingsView).GetMethod("OnUnityEditorSelected", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(view, new object[] { 3 });
         Assert.Contains("The Unity Editor with the index 3 was selected, but the dropdown doesn't have that one.", output.ToString());
-        Assert.Equal("", (string)app.Settings()["pathToUnityExe"]);
+        Assert.Null(app.Settings()["pathToUnityExe"]);
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", null);
         Player.Reset(new StringWriter());
     }
