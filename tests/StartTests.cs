@@ -6,7 +6,7 @@ public class StartTests
     public void StartShowsRequirementsWithHeaderAndFooterAndSavesState()
     {
         using var app = new AppSession();
-        var screen = app.Do("show");
+        var screen = app.ShowUntil("footerView/readout/_field");
         Assert.Contains("requirementsView/", screen);
         Assert.Contains("headerView/LogoButton", screen);
         Assert.Contains("footerView/readout/_field", screen);

@@ -32,7 +32,7 @@ namespace VRC.PackageManagement.UI
         {
             var response = StandaloneFileBrowser.OpenFolderPanel("Select Unity Project Folder", settings.defaultProjectPath, false);
             if (response.Length == 0) return;
-            var path = Path.GetFullPath(response[0]);
+            var path = Path.TrimEndingDirectorySeparator(Path.GetFullPath(response[0]));
             if (!File.Exists(Path.Combine(path, "ProjectSettings", "ProjectVersion.txt")))
             {
                 VRCLogger.LogWarning(path + " is not a Unity project");
