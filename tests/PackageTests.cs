@@ -28,13 +28,6 @@ public class PackageTests
         return File.Exists(path) ? File.ReadAllText(path) : "";
     }
 
-    static string Until(AppSession app, string text)
-    {
-        var screen = "";
-        for (var i = 0; i < 200 && !screen.Contains(text); i++) screen = app.Do("wait 0.05", "show");
-        return screen;
-    }
-
     static string Package(string id, string dependency = "com.weldaria.base") =>
         $"{{\"name\": \"{id}\", \"displayName\": \"{id}\", \"version\": \"1.0.0\", \"vpmDependencies\": {{\"{dependency}\": \"1.0.0\"}}}}";
 
@@ -121,10 +114,10 @@ public class PackageTests
         app.Write("P/Assets/VRCSDK/Plugins/VRCSDK3.dll", "");
         Assert.Contains("projectTypeLabel: \"Legacy SDK3 World Project - Migrate First\"", Enter(app, p, server));
         app.Do($"click {View}migrateButton");
-        var screen = Until(app, "modalText");
+        var screen = app.ShowUntil("modalText");
         Assert.Contains("modalWindow/modalHeader: \"Migrating...\"", screen);
         Assert.Contains("modalWindow/modalText: \"Removing the legacy SDK in Assets/VRCSDK", screen);
-        screen = Until(app, "Udon World");
+        screen = app.ShowUntil("Udon World");
         Assert.DoesNotContain("modalWindow", screen);
         Assert.DoesNotContain("migrateButton", screen);
         Assert.Contains("projectTypeLabel: \"Udon World\"", screen);
