@@ -1,3 +1,4 @@
+using VRC.PackageManagement.FSM;
 using Xunit;
 
 public class StartTests
@@ -16,5 +17,14 @@ public class StartTests
             Assert.DoesNotContain(hidden + "/", screen);
         }
         Assert.Equal(8, (int)app.Settings()["lastUIState"]);
+    }
+
+    [Fact]
+    public void RemoteFileExistsOnlyWhenTheUrlAnswers()
+    {
+        using var server = new VendorServer();
+        Assert.True(StateManager.RemoteFileExists(server.Url + "/api/1/config"));
+        Assert.False(StateManager.RemoteFileExists(server.Url + "/api/1/missing"));
+        Assert.False(StateManager.RemoteFileExists("http://127.0.0.1:9/api/1/config"));
     }
 }

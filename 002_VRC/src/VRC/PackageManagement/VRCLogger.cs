@@ -25,7 +25,6 @@ namespace VRC.PackageManagement
         /// </summary>
         public static void SetupUnityLogsAndField(TextFieldController readout)
         {
-            (_log as IDisposable)?.Dispose();
             var logger = new LoggerConfiguration()
                 .WriteTo.Unity3D()
                 .WriteTo.File(LogPath, shared: true)

@@ -77,7 +77,8 @@ namespace VRC.PackageManagement.UI
             data.RequirementsAreMet = editorChosen && gitInstalled;
             if (data.RequirementsAreMet && _shown)
             {
-                TransitionTo(StateManager.State.Welcome);
+                // In the next frame, so that a check inside OnEnter lets that transition end first.
+                UpdateDelegator.Dispatch(() => TransitionTo(StateManager.State.Welcome));
             }
         }
 
