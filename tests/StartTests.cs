@@ -1,12 +1,15 @@
+using System.IO;
 using VRC.PackageManagement.FSM;
 using Xunit;
 
 public class StartTests
 {
     [Fact]
-    public void StartShowsRequirementsWithHeaderAndFooterAndSavesState()
+    public void StartInAHomeWithoutItsDataFolderShowsRequirementsWithHeaderAndFooterAndSavesStateThere()
     {
         using var app = new AppSession();
+        Directory.Delete(Path.Combine(app.Home, "data"), true);
+        Assert.Contains("Could not get WeldaRia SDK Config", app.Do("wait 0.1"));
         var screen = app.ShowUntil("footerView/readout/_field");
         Assert.Contains("requirementsView/", screen);
         Assert.Contains("headerView/LogoButton", screen);
@@ -17,6 +20,7 @@ public class StartTests
             Assert.DoesNotContain(hidden + "/", screen);
         }
         Assert.Equal(8, (int)app.Settings()["lastUIState"]);
+        Assert.Single(Directory.GetFiles(Path.Combine(app.AppFolder, "Logs")));
     }
 
     [Fact]

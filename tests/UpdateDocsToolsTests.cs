@@ -16,6 +16,7 @@ public class UpdateDocsToolsTests
     {
         using var server = new VendorServer();
         using var app = WithServer(server);
+        Assert.DoesNotContain("Could not get WeldaRia SDK Config", app.Do("wait 0.1"));
         Assert.Contains("headerView/UpdateButton", app.ShowUntil("headerView/UpdateButton"));
         var screen = app.Show(0.1, "click headerView/UpdateButton");
         Assert.Contains("modalDialog/header: \"Update Available!\"", screen);

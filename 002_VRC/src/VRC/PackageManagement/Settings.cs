@@ -11,9 +11,9 @@ namespace VRC.PackageManagement
     /// </summary>
     public class Settings
     {
-        public static string AppFolder => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "CreatorCompanion");
+        public static string AppFolder { get { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create), "CreatorCompanion"); } }
 
-        public static string DefaultPath => Path.Combine(AppFolder, "settings.json");
+        public static string DefaultPath { get { return Path.Combine(AppFolder, "settings.json"); } }
 
         public string pathToUnityExe = "";
         public string pathToUnityHub = @"C:\Program Files\Unity Hub\Unity Hub.exe";

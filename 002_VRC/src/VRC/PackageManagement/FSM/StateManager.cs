@@ -91,8 +91,8 @@ namespace VRC.PackageManagement.FSM
                 {
                     string vrcsdkconfig = null;
                     // check remote file exists
-                    if (RemoteFileExists("https://vendor.example/api/1/config"))
-                        vrcsdkconfig = webclient.DownloadString("https://vendor.example/api/1/config");
+                    if (RemoteFileExists(VCC.VendorUrl + "/api/1/config"))
+                        vrcsdkconfig = webclient.DownloadString(VCC.VendorUrl + "/api/1/config");
                     // sdkUnityVersion stays null when the config is missing, blank, cannot be
                     // parsed or has no such key.
                     if (string.IsNullOrWhiteSpace(vrcsdkconfig))
