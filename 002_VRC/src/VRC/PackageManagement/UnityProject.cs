@@ -45,8 +45,8 @@ namespace VRC.PackageManagement
 
         public string ProjectPath { get; }
         public UnityProjectPackageProvider Provider { get; }
-        string PackagesPath => Path.Combine(ProjectPath, "Packages");
-        string VpmManifestPath => Path.Combine(PackagesPath, "vpm-manifest.json");
+        string PackagesPath { get { return Path.Combine(ProjectPath, "Packages"); } }
+        string VpmManifestPath { get { return Path.Combine(PackagesPath, "vpm-manifest.json"); } }
 
         public UnityProject(string path)
         {

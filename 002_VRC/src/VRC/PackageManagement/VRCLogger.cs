@@ -13,7 +13,7 @@ namespace VRC.PackageManagement
     {
         private static ILogger _log = new LoggerConfiguration().WriteTo.Unity3D().CreateLogger();
 
-        public static string LogFolder => Path.Combine(Settings.AppFolder, "Logs");
+        public static string LogFolder { get { return Path.Combine(Settings.AppFolder, "Logs"); } }
 
         /// <summary>
         /// This run's log file.
@@ -34,9 +34,20 @@ namespace VRC.PackageManagement
             VRCLibLogger.Log = logger.ForContext(Constants.SourceContextPropertyName, "VPM");
         }
 
-        public static void LogInfo(string message) => _log.Information(message);
-        public static void LogWarning(string message) => _log.Warning(message);
-        public static void LogError(string message) => _log.Error(message);
+        public static void LogInfo(string message)
+        {
+            _log.Information(message);
+        }
+
+        public static void LogWarning(string message)
+        {
+            _log.Warning(message);
+        }
+
+        public static void LogError(string message)
+        {
+            _log.Error(message);
+        }
     }
 
     /// <summary>
@@ -51,9 +62,20 @@ namespace VRC.PackageManagement
 
         public static ILogger Log { get; set; } = new LoggerConfiguration().WriteTo.Unity3D().CreateLogger();
 
-        public static void LogInfo(string message) => Log.Information(message);
-        public static void LogWarning(string message) => Log.Warning(message);
-        public static void LogError(string message) => Log.Error(message);
+        public static void LogInfo(string message)
+        {
+            Log.Information(message);
+        }
+
+        public static void LogWarning(string message)
+        {
+            Log.Warning(message);
+        }
+
+        public static void LogError(string message)
+        {
+            Log.Error(message);
+        }
 
         public static void DeleteOldLogFiles()
         {

@@ -17,10 +17,10 @@ namespace VRC.PackageManagement.Core
         public Dictionary<string, string> vpmDependencies = new Dictionary<string, string>();
 
         [JsonIgnore] public string LocalPath;
-        [JsonIgnore] public string Id => name;
-        [JsonIgnore] public string Title => displayName;
-        [JsonIgnore] public string Description => description;
-        [JsonIgnore] public string Version => version;
+        [JsonIgnore] public string Id { get { return name; } }
+        [JsonIgnore] public string Title { get { return displayName; } }
+        [JsonIgnore] public string Description { get { return description; } }
+        [JsonIgnore] public string Version { get { return version; } }
     }
 
     public interface IVRCPackageVersionList

@@ -13,8 +13,8 @@ namespace VRC.PackageManagement.Core
     /// </summary>
     public static class Repos
     {
-        public static IVRCPackageProvider Official => new RemoteRepo("Official", "/repos/official.json");
-        public static IVRCPackageProvider Curated => new RemoteRepo("Curated", "/repos/curated.json");
+        public static IVRCPackageProvider Official { get { return new RemoteRepo("Official", "/repos/official.json"); } }
+        public static IVRCPackageProvider Curated { get { return new RemoteRepo("Curated", "/repos/curated.json"); } }
 
         public static byte[] Download(string url)
         {
@@ -58,7 +58,7 @@ namespace VRC.PackageManagement.Core
     public class UserRepo : IVRCPackageProvider
     {
         private readonly IEnumerable<string> _folders;
-        public string Name => "User";
+        public string Name { get { return "User"; } }
 
         public UserRepo(IEnumerable<string> folders)
         {

@@ -14,7 +14,7 @@ namespace VRC.PackageManagement.Core
         /// <summary>
         /// The vendor's base URL; the environment variable VCC_VENDOR_URL points it elsewhere.
         /// </summary>
-        public static string VendorUrl => (Environment.GetEnvironmentVariable("VCC_VENDOR_URL") ?? "https://vendor.example").TrimEnd('/');
+        public static string VendorUrl { get { return (Environment.GetEnvironmentVariable("VCC_VENDOR_URL") ?? "https://vendor.example").TrimEnd('/'); } }
 
         static JObject GetLatest()
         {

@@ -9,9 +9,9 @@ namespace VRC.PackageManagement.Templates
     /// </summary>
     public class Templates
     {
-        public static string OfficialTemplatePath => Path.Combine(AppContext.BaseDirectory, "Templates");
+        public static string OfficialTemplatePath { get { return Path.Combine(AppContext.BaseDirectory, "Templates"); } }
 
-        public static string UserTemplatePath => Path.Combine(Settings.AppFolder, "Templates");
+        public static string UserTemplatePath { get { return Path.Combine(Settings.AppFolder, "Templates"); } }
 
         /// <summary>
         /// The template's package.json, or null when it has none that can be read.

@@ -41,12 +41,12 @@ namespace VRC.PackageManagement.UI
             };
         }
 
-        string ProjectName => new DirectoryInfo(_project.ProjectPath).Name;
+        string ProjectName { get { return new DirectoryInfo(_project.ProjectPath).Name; } }
 
         /// <summary>
         /// Where missing dependencies are looked up, in this order.
         /// </summary>
-        IVRCPackageProvider[] Providers => new[] { data.providerOfficial, data.providerCurated, data.providerUser ?? new UserRepo(settings.userPackageFolders) };
+        IVRCPackageProvider[] Providers { get { return new[] { data.providerOfficial, data.providerCurated, data.providerUser ?? new UserRepo(settings.userPackageFolders) }; } }
 
         public override void OnEnter()
         {

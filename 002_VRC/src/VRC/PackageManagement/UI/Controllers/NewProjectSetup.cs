@@ -22,7 +22,7 @@ namespace VRC.PackageManagement.UI
             _view.makeProjectButton.onClick.AddListener(OnMakeProjectClicked);
         }
 
-        string ProjectPath => Path.Combine(_view.projectFolderField.text, _view.projectNameField.text);
+        string ProjectPath { get { return Path.Combine(_view.projectFolderField.text, _view.projectNameField.text); } }
 
         public override void OnEnter()
         {

@@ -50,7 +50,7 @@ namespace VRC.PackageManagement.UI
             }
         }
 
-        string TargetUnityVersion => data.sdkUnityVersion ?? UnityProject.SupportedUnityVersion;
+        string TargetUnityVersion { get { return data.sdkUnityVersion ?? UnityProject.SupportedUnityVersion; } }
 
         public override void OnEnter()
         {
