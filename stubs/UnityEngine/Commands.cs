@@ -7,7 +7,6 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using System.Reflection;
-using System.Text;
 using System.Threading;
 using TMPro;
 using UnityEngine.EventSystems;
@@ -17,7 +16,6 @@ namespace UnityEngine
 {
     public static partial class Player
     {
-        private static readonly Queue<string> pendingLines = new Queue<string>();
         private const BindingFlags Fields = BindingFlags.DeclaredOnly | BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic;
 
         // ---- Scene loading ----
@@ -127,16 +125,14 @@ namespace UnityEngine
             objects.Where(o => !o.destroyed && !o.detached && o.transform.parent is null).ToArray();
 
         /// <summary>
-        /// The object at a path: names joined by "/" from a child of a root (or from a root's
-        /// name); a number is the parent's child at that index. Null when there is none.
+        /// The object at a path: names joined by "/" from a child of a root; a number is the
+        /// parent's child at that index. Null when there is none.
         /// </summary>
         public static GameObject Find(string path)
         {
             var segments = (path ?? "").Trim().Trim('/').Split('/');
             foreach (var root in Roots)
                 if (Walk(root.transform, segments, 0) is GameObject g) return g;
-            foreach (var root in Roots.Where(r => r.name == segments[0]))
-                if (Walk(root.transform, segments, 1) is GameObject g) return g;
             return null;
         }
 
@@ -160,28 +156,6 @@ namespace UnityEngine
 
         // ---- Commands ----
 
-        /// <summary>
-        /// Runs a frame, the command on the first line, then each further line (a line can also be
-        /// read by ReadInputLine as a dialog's answer), and one more frame. Returns what was printed.
-        /// </summary>
-        public static string Execute(string commandLine)
-        {
-            var text = new StringBuilder();
-            lock (outputLock) capture = text;
-            try
-            {
-                var lines = (commandLine ?? "").Replace("\r\n", "\n").Split('\n');
-                foreach (var line in lines.Skip(1)) pendingLines.Enqueue(line);
-                Frame();
-                Command(lines[0]);
-                while (pendingLines.Count > 0 && !quitRequested) { Frame(); Command(pendingLines.Dequeue()); }
-                Frame();
-                if (quitRequested && !running) Quit();
-            }
-            finally { lock (outputLock) capture = null; }
-            return text.ToString();
-        }
-
         private static void Command(string line)
         {
             line = line.TrimStart();
@@ -196,7 +170,7 @@ namespace UnityEngine
                     case "click": Click(Arg(1)); break;
                     case "type":
                         if (Arg(2).Length == 0) break;
-                        Use<InputField>(Arg(1), "type into", f => { foreach (var ch in Arg(2)) f.Type(ch); f.onEndEdit.Invoke(f.text); },
+                        Use<InputField>(Arg(1), "type into", f => { foreach (var ch in Arg(2)) f.Type(ch); },
                                         tmp: f => f.text += Arg(2));
                         break;
                     case "clear": Use<InputField>(Arg(1), "clear", f => f.text = "", tmp: f => f.text = ""); break;

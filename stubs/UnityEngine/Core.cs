@@ -24,7 +24,6 @@ namespace UnityEngine
         public static implicit operator bool(Object o) => !IsNull(o);
         public override bool Equals(object other) => other is Object o ? this == o : other == null && IsNull(this);
         public override int GetHashCode() => System.Runtime.CompilerServices.RuntimeHelpers.GetHashCode(this);
-        public override string ToString() => $"{name} ({GetType().FullName})";
 
         /// <summary>Deep copy of the original's object under parent; for a component, the copy's matching component.</summary>
         public static T Instantiate<T>(T original, Transform parent) where T : Object => Player.Instantiate(original, parent);
@@ -41,8 +40,6 @@ namespace UnityEngine
         internal bool detached;   // a prefab (or a copy still being built): not part of the scene
         internal bool clone;      // made by Instantiate: paths name it by its index
         private bool _active = true;
-
-        public GameObject() : this("New Game Object") { }
 
         public GameObject(string name)
         {
@@ -179,6 +176,5 @@ namespace UnityEngine
     public struct Vector2
     {
         public float x, y;
-        public Vector2(float x, float y) { this.x = x; this.y = y; }
     }
 }

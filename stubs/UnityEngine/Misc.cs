@@ -10,16 +10,8 @@ namespace UnityEngine
         private static Assembly App => Assembly.GetEntryAssembly() ?? typeof(Application).Assembly;
 
         /// <summary>The entry assembly's version, without any "+commit" suffix.</summary>
-        public static string version
-        {
-            get
-            {
-                var info = App.GetCustomAttribute<AssemblyInformationalVersionAttribute>()?.InformationalVersion;
-                if (!string.IsNullOrEmpty(info)) return info.Split('+')[0];
-                var v = App.GetName().Version;
-                return v == null ? "0.0.0" : $"{v.Major}.{v.Minor}.{Math.Max(v.Build, 0)}";
-            }
-        }
+        public static string version =>
+            App.GetCustomAttribute<AssemblyInformationalVersionAttribute>().InformationalVersion.Split('+')[0];
 
         /// <summary>"&lt;app folder&gt;/&lt;name&gt;_Data", as a player has.</summary>
         public static string dataPath =>
@@ -36,21 +28,13 @@ namespace UnityEngine
 
     public static class Screen
     {
-        public static int width { get; internal set; } = Player.DefaultWidth;
-        public static int height { get; internal set; } = Player.DefaultHeight;
-
-        public static void SetResolution(int width, int height, bool fullscreen)
-        {
-            Screen.width = width;
-            Screen.height = height;
-        }
+        public static void SetResolution(int width, int height, bool fullscreen) { }
     }
 
     public static class Time
     {
         /// <summary>Seconds the current frame covers.</summary>
         public static float deltaTime { get; internal set; }
-        public static float time { get; internal set; }
     }
 
     /// <summary>Each call prints one line with its level to the player's output.</summary>
@@ -79,17 +63,8 @@ namespace UnityEngine
         }
 
         public static Color white => new Color(1, 1, 1);
-        public static Color black => new Color(0, 0, 0);
         public static Color red => new Color(1, 0, 0);
         public static Color green => new Color(0, 1, 0);
-        public static Color blue => new Color(0, 0, 1);
-        public static Color clear => new Color(0, 0, 0, 0);
-
-        public static bool operator ==(Color x, Color y) => x.r == y.r && x.g == y.g && x.b == y.b && x.a == y.a;
-        public static bool operator !=(Color x, Color y) => !(x == y);
-        public override bool Equals(object other) => other is Color c && this == c;
-        public override int GetHashCode() => HashCode.Combine(r, g, b, a);
-        public override string ToString() => FormattableString.Invariant($"RGBA({r:0.###}, {g:0.###}, {b:0.###}, {a:0.###})");
     }
 
     [AttributeUsage(AttributeTargets.Field)]
@@ -105,13 +80,7 @@ namespace UnityEngine
         public HeaderAttribute(string header) { this.header = header; }
     }
 
-    public enum RuntimeInitializeLoadType { AfterSceneLoad, BeforeSceneLoad }
-
     /// <summary>The player calls each static method marked with this when it starts (Player.Reset).</summary>
     [AttributeUsage(AttributeTargets.Method)]
-    public sealed class RuntimeInitializeOnLoadMethodAttribute : Attribute
-    {
-        public RuntimeInitializeOnLoadMethodAttribute() { }
-        public RuntimeInitializeOnLoadMethodAttribute(RuntimeInitializeLoadType loadType) { }
-    }
+    public sealed class RuntimeInitializeOnLoadMethodAttribute : Attribute { }
 }

@@ -8,15 +8,12 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
-using System.Runtime.ExceptionServices;
-using System.Text;
 using System.Threading;
 
 namespace UnityEngine
 {
     public static partial class Player
     {
-        internal const int DefaultWidth = 1024, DefaultHeight = 768;
         internal static readonly List<GameObject> objects = new List<GameObject>();        // creation order
         internal static readonly List<MonoBehaviour> behaviours = new List<MonoBehaviour>(); // creation order
         internal static volatile bool quitRequested;
@@ -29,27 +26,23 @@ namespace UnityEngine
         private static readonly Stopwatch clock = Stopwatch.StartNew();
         private static readonly object outputLock = new object();
         private static TextWriter output = Console.Out;
-        private static StringBuilder capture;
         private static double lastFrame;
-        private static int mainThread;
         internal static long serials;
-        private static bool running;
         private static BlockingCollection<string> inputLines;
 
         /// <summary>
         /// Starts the player afresh: destroys every object, clears the frame queues and the
-        /// Application/Screen/Time state, sets the output (null: the console), installs the main
+        /// Application/Time state, sets the output (null: the console), installs the main
         /// thread's SynchronizationContext here, then calls the [RuntimeInitializeOnLoadMethod] methods.
         /// </summary>
         public static void Reset(TextWriter output = null)
         {
             DestroyAll();
-            startQueue.Clear(); endOfFrame.Clear(); timed.Clear(); pendingLines.Clear();
+            startQueue.Clear(); endOfFrame.Clear(); timed.Clear();
             while (posted.TryDequeue(out _)) { }
             quitRequested = false;
             Application.targetFrameRate = -1;
-            Screen.width = DefaultWidth; Screen.height = DefaultHeight;
-            Time.deltaTime = 0; Time.time = 0;
+            Time.deltaTime = 0;
             lock (outputLock) Player.output = output ?? Console.Out;
             InstallContext();
             lastFrame = clock.Elapsed.TotalSeconds;
@@ -66,7 +59,6 @@ namespace UnityEngine
             if (deltaTime < 0) deltaTime = (float)Math.Clamp(now - lastFrame, 0, 0.1);
             lastFrame = now;
             Time.deltaTime = deltaTime;
-            Time.time += deltaTime;
 
             startQueue.Sort((a, b) => a.serial.CompareTo(b.serial));
             for (int i = 0; i < startQueue.Count; i++)
@@ -104,7 +96,6 @@ namespace UnityEngine
             InstallContext();
             var lines = new BlockingCollection<string>();
             inputLines = lines;
-            running = true;
             var reader = new Thread(() =>
             {
                 try { for (string line; (line = input.ReadLine()) != null;) lines.Add(line); }
@@ -118,25 +109,23 @@ namespace UnityEngine
                 {
                     var start = clock.Elapsed.TotalSeconds;
                     Frame();
-                    if (lines.TryTake(out var line)) Execute(line);
+                    if (lines.TryTake(out var line)) Command(line);
                     else if (lines.IsCompleted) break;
                     var left = 1.0 / 60 - (clock.Elapsed.TotalSeconds - start);
                     if (left > 0) Thread.Sleep(TimeSpan.FromSeconds(left));
                 }
                 Quit();
             }
-            finally { running = false; inputLines = null; }
+            finally { inputLines = null; }
             return 0;
         }
 
         /// <summary>
         /// The next line of the player's input, for host stand-ins that ask the user (a file
-        /// dialog): the lines after the command in Execute, or the next line read by Run. Null at
-        /// the end of input.
+        /// dialog): the next line read by Run. Null at the end of input.
         /// </summary>
         public static string ReadInputLine()
         {
-            if (pendingLines.Count > 0) return pendingLines.Dequeue();
             try { return inputLines?.Take(); } catch (InvalidOperationException) { return null; }
         }
 
@@ -147,7 +136,6 @@ namespace UnityEngine
             {
                 output.WriteLine(line);
                 output.Flush();
-                capture?.AppendLine(line);
             }
         }
 
@@ -289,7 +277,6 @@ namespace UnityEngine
 
         private static void InstallContext()
         {
-            mainThread = Environment.CurrentManagedThreadId;
             SynchronizationContext.SetSynchronizationContext(new MainThreadContext());
         }
 
@@ -297,16 +284,6 @@ namespace UnityEngine
         private sealed class MainThreadContext : SynchronizationContext
         {
             public override void Post(SendOrPostCallback d, object state) => posted.Enqueue((d, state));
-
-            public override void Send(SendOrPostCallback d, object state)
-            {
-                if (Environment.CurrentManagedThreadId == mainThread) { d(state); return; }
-                using var done = new ManualResetEventSlim();
-                Exception error = null;
-                Post(_ => { try { d(state); } catch (Exception e) { error = e; } finally { done.Set(); } }, null);
-                done.Wait();
-                if (error != null) ExceptionDispatchInfo.Throw(error);
-            }
 
             public override SynchronizationContext CreateCopy() => this;
         }

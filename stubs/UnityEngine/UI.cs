@@ -88,15 +88,12 @@ namespace UnityEngine.UI
             get => m_IsOn;
             set { if (m_IsOn == value) return; m_IsOn = value; onValueChanged.Invoke(value); }
         }
-
-        public void SetIsOnWithoutNotify(bool value) => m_IsOn = value;
     }
 
     public class Dropdown : Selectable
     {
         public class OptionData
         {
-            public OptionData() { }
             public OptionData(string text) { this.text = text; }
             public string text { get; set; }
         }
@@ -117,7 +114,6 @@ namespace UnityEngine.UI
         public void SetValueWithoutNotify(int input) => m_Value = Math.Clamp(input, 0, Math.Max(0, m_Options.Count - 1));
         public void ClearOptions() { m_Options.Clear(); m_Value = 0; }
         public void AddOptions(List<OptionData> options) => m_Options.AddRange(options);
-        public void AddOptions(List<string> options) { foreach (var o in options) m_Options.Add(new OptionData(o)); }
         public void RefreshShownValue() { }
     }
 
@@ -128,7 +124,6 @@ namespace UnityEngine.UI
         [SerializeField] private string m_Text = "";
         public OnValidateInput onValidateInput { get; set; }
         public UnityEvent<string> onValueChanged { get; set; } = new UnityEvent<string>();
-        public UnityEvent<string> onEndEdit { get; set; } = new UnityEvent<string>();
 
         /// <summary>Raises onValueChanged when the text changes.</summary>
         public string text
@@ -149,10 +144,9 @@ namespace UnityEngine.UI
 
     public class Slider : Selectable
     {
-        [SerializeField] private float m_MinValue, m_MaxValue = 1f, m_Value;
-        public float minValue { get => m_MinValue; set { m_MinValue = value; this.value = m_Value; } }
+        [SerializeField] private float m_MaxValue = 1f, m_Value;
         public float maxValue { get => m_MaxValue; set { m_MaxValue = value; this.value = m_Value; } }
-        public float value { get => m_Value; set => m_Value = Math.Clamp(value, m_MinValue, Math.Max(m_MinValue, m_MaxValue)); }
+        public float value { get => m_Value; set => m_Value = Math.Clamp(value, 0f, Math.Max(0f, m_MaxValue)); }
     }
 }
 
