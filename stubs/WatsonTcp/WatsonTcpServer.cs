@@ -38,7 +38,7 @@ namespace WatsonTcp
 {
     public enum Severity { Debug, Info, Warn, Error, Alert, Critical, Emergency }
 
-    public enum MessageStatus { Normal, Success, Failure, Removed, Timeout, Shutdown }
+    public enum MessageStatus { Timeout, Shutdown }
 
     public enum DisconnectReason { Normal, Removed, Timeout, Shutdown }
 
@@ -107,7 +107,6 @@ namespace WatsonTcp
     public class WatsonTcpServerSettings
     {
         public Action<Severity, string> Logger { get; set; }
-        /// <summary>When true, Debug-level lines also go to Logger.</summary>
         public bool DebugMessages { get; set; }
     }
 
@@ -131,7 +130,6 @@ namespace WatsonTcp
 
         public WatsonTcpServer(string listenerIp, int listenerPort)
         {
-            if (listenerPort < 0 || listenerPort > 65535) throw new ArgumentOutOfRangeException(nameof(listenerPort));
             _ip = listenerIp;
             _port = listenerPort;
         }
@@ -144,24 +142,17 @@ namespace WatsonTcp
         /// <summary>Binds and listens; throws (SocketException) when the port is taken.</summary>
         public void Start()
         {
-            if (Volatile.Read(ref _disposed) != 0) throw new ObjectDisposedException(nameof(WatsonTcpServer));
-            if (_listener != null) throw new InvalidOperationException("The server is already started.");
-            var listener = new TcpListener(ResolveAddress(_ip), _port);
+            var listener = new TcpListener(IPAddress.Parse(_ip), _port);
             listener.Start();
             _listener = listener;
             new Thread(() => AcceptLoop(listener)) { IsBackground = true, Name = "WatsonTcp accept" }.Start();
-            Log(Severity.Info, "listening on " + listener.LocalEndpoint);
-            Guard(() => Events.OnServerStarted(this));
+            Events.OnServerStarted(this);
         }
 
         /// <summary>Sends a "message" frame; false when the client is unknown or the write fails.</summary>
         public bool Send(string ipPort, string data, Dictionary<object, object> metadata)
         {
-            if (ipPort == null || !_clients.TryGetValue(ipPort, out Client client))
-            {
-                Log(Severity.Warn, "send: no client " + ipPort);
-                return false;
-            }
+            if (ipPort == null || !_clients.TryGetValue(ipPort, out Client client)) return false;
             return Write(client, Frame("message", null, data, metadata));
         }
 
@@ -218,11 +209,7 @@ namespace WatsonTcp
             TcpListener listener = _listener;
             try { listener?.Stop(); } catch (SocketException) { }
             DisconnectClients(MessageStatus.Shutdown);
-            if (listener != null)
-            {
-                Log(Severity.Info, "stopped");
-                Guard(() => Events.OnServerStopped(this));
-            }
+            if (listener != null) Events.OnServerStopped(this);
         }
 
         private void AcceptLoop(TcpListener listener)
@@ -234,20 +221,17 @@ namespace WatsonTcp
                 catch (Exception e) when (e is SocketException || e is ObjectDisposedException || e is InvalidOperationException)
                 {
                     if (Volatile.Read(ref _disposed) != 0) return;
-                    Log(Severity.Warn, "accept failed: " + e.Message);
                     continue;
                 }
                 Client client;
                 try { ApplyKeepalive(tcp.Client); client = new Client(tcp); }
                 catch (Exception e) when (e is SocketException || e is ObjectDisposedException)
                 {
-                    Log(Severity.Warn, "dropped a client that left at once: " + e.Message);
                     tcp.Close();
                     continue;
                 }
                 _clients[client.IpPort] = client;
-                Log(Severity.Debug, "client connected: " + client.IpPort);
-                client.Enqueue(() => Events.OnClientConnected(this, new ConnectionEventArgs(client.IpPort)), OnHandlerError);
+                client.Enqueue(() => Events.OnClientConnected(this, new ConnectionEventArgs(client.IpPort)));
                 new Thread(() => ReadLoop(client)) { IsBackground = true, Name = "WatsonTcp reader " + client.IpPort }.Start();
                 if (Volatile.Read(ref _disposed) != 0) Drop(client, DisconnectReason.Shutdown);
             }
@@ -265,7 +249,7 @@ namespace WatsonTcp
                     if (line.Trim().Length == 0) continue;
                     JObject frame;
                     try { frame = JObject.Parse(line); }
-                    catch (JsonException e) { Log(Severity.Warn, "bad frame from " + client.IpPort + ": " + e.Message); continue; }
+                    catch (JsonException) { continue; }
                     Handle(client, frame);
                 }
             }
@@ -273,10 +257,7 @@ namespace WatsonTcp
             {
                 reason = DisconnectReason.Timeout;
             }
-            catch (Exception e) // the connection ended (or broke); never let it kill the process
-            {
-                Log(Severity.Debug, "read from " + client.IpPort + " ended: " + e.Message);
-            }
+            catch (Exception) { } // the connection ended (or broke); never let it kill the process
             Drop(client, reason);
         }
 
@@ -289,7 +270,7 @@ namespace WatsonTcp
             switch (type)
             {
                 case "message":
-                    client.Enqueue(() => Events.OnMessageReceived(this, new MessageReceivedEventArgs(client.IpPort, data, metadata)), OnHandlerError);
+                    client.Enqueue(() => Events.OnMessageReceived(this, new MessageReceivedEventArgs(client.IpPort, data, metadata)));
                     break;
                 case "request":
                     Task.Run(() => Answer(client, new SyncRequest(client.IpPort, id, data, metadata)));
@@ -297,11 +278,6 @@ namespace WatsonTcp
                 case "response":
                     if (client.Pending.TryRemove(id, out TaskCompletionSource<SyncResponse> waiter))
                         waiter.TrySetResult(new SyncResponse(id, metadata, data));
-                    else
-                        Log(Severity.Warn, "late or unknown response " + id + " from " + client.IpPort);
-                    break;
-                default:
-                    Log(Severity.Warn, "unknown frame type '" + type + "' from " + client.IpPort);
                     break;
             }
         }
@@ -310,11 +286,10 @@ namespace WatsonTcp
         {
             SyncResponse response = null;
             Func<SyncRequest, SyncResponse> callback = Callbacks.SyncRequestReceived;
-            if (callback == null) Log(Severity.Warn, "no SyncRequestReceived callback; answering empty");
-            else
+            if (callback != null)
             {
                 try { response = callback(request); }
-                catch (Exception e) { Log(Severity.Error, "SyncRequestReceived threw: " + e); }
+                catch (Exception) { }
             }
             string data = response == null ? "" : Encoding.UTF8.GetString(response.Data ?? new byte[0]);
             Write(client, Frame("response", request.Id, data, response?.Metadata));
@@ -328,8 +303,7 @@ namespace WatsonTcp
             client.Close();
             foreach (TaskCompletionSource<SyncResponse> waiter in client.Pending.Values)
                 waiter.TrySetException(new TimeoutException("The client " + client.IpPort + " disconnected before responding."));
-            Log(Severity.Debug, "client disconnected: " + client.IpPort + " (" + reason + ")");
-            client.Enqueue(() => Events.OnClientDisconnected(this, new DisconnectionEventArgs(client.IpPort, reason)), OnHandlerError);
+            client.Enqueue(() => Events.OnClientDisconnected(this, new DisconnectionEventArgs(client.IpPort, reason)));
         }
 
         private bool Write(Client client, JObject frame)
@@ -342,7 +316,6 @@ namespace WatsonTcp
             }
             catch (Exception e) when (e is IOException || e is ObjectDisposedException || e is SocketException)
             {
-                Log(Severity.Debug, "write to " + client.IpPort + " failed: " + e.Message);
                 return false;
             }
         }
@@ -381,36 +354,12 @@ namespace WatsonTcp
             void Set(SocketOptionLevel level, SocketOptionName name, int value)
             {
                 try { socket.SetSocketOption(level, name, value); }
-                catch (Exception e) when (e is SocketException || e is PlatformNotSupportedException)
-                {
-                    Log(Severity.Debug, "keepalive option " + name + " not applied: " + e.Message);
-                }
+                catch (Exception e) when (e is SocketException || e is PlatformNotSupportedException) { }
             }
             Set(SocketOptionLevel.Socket, SocketOptionName.KeepAlive, 1);
             Set(SocketOptionLevel.Tcp, SocketOptionName.TcpKeepAliveTime, Keepalive.TcpKeepAliveTime);
             Set(SocketOptionLevel.Tcp, SocketOptionName.TcpKeepAliveInterval, Keepalive.TcpKeepAliveInterval);
             Set(SocketOptionLevel.Tcp, SocketOptionName.TcpKeepAliveRetryCount, Keepalive.TcpKeepAliveRetryCount);
-        }
-
-        private static IPAddress ResolveAddress(string ip)
-        {
-            if (string.IsNullOrEmpty(ip) || ip == "*" || ip == "+") return IPAddress.Any;
-            if (string.Equals(ip, "localhost", StringComparison.OrdinalIgnoreCase)) return IPAddress.Loopback;
-            if (IPAddress.TryParse(ip, out IPAddress address)) return address;
-            return Dns.GetHostAddresses(ip)[0];
-        }
-
-        private void OnHandlerError(Exception e) => Log(Severity.Error, "event handler threw: " + e);
-
-        private void Guard(Action action)
-        {
-            try { action(); } catch (Exception e) { OnHandlerError(e); }
-        }
-
-        private void Log(Severity severity, string message)
-        {
-            if (severity == Severity.Debug && !Settings.DebugMessages) return;
-            try { Settings.Logger?.Invoke(severity, "[WatsonTcpServer] " + message); } catch (Exception) { }
         }
 
         private sealed class Client
@@ -429,18 +378,16 @@ namespace WatsonTcp
             {
                 Tcp = tcp;
                 Stream = tcp.GetStream();
-                var ep = (IPEndPoint)tcp.Client.RemoteEndPoint;
-                IPAddress address = ep.Address.IsIPv4MappedToIPv6 ? ep.Address.MapToIPv4() : ep.Address;
-                IpPort = new IPEndPoint(address, ep.Port).ToString();
+                IpPort = tcp.Client.RemoteEndPoint.ToString();
             }
 
             /// <summary>Runs the action on the thread pool after this client's earlier events.</summary>
-            internal void Enqueue(Action action, Action<Exception> onError)
+            internal void Enqueue(Action action)
             {
                 lock (_eventLock)
                     _events = _events.ContinueWith(_ =>
                     {
-                        try { action(); } catch (Exception e) { onError(e); }
+                        try { action(); } catch (Exception) { }
                     }, CancellationToken.None, TaskContinuationOptions.None, TaskScheduler.Default);
             }
 
