@@ -20,7 +20,7 @@ public class ConnectionTests
 
         public EditorClient(string name, int port = UnityWindowServer.DEFAULT_PORT, int delayMs = 0)
         {
-            _client = new TcpClient("127.0.0.1", port);
+            _client = new TcpClient("127.0.0.1", port) { ReceiveTimeout = 10000 };
             Reader = new StreamReader(_client.GetStream());
             var request = JObject.Parse(Reader.ReadLine());
             Thread.Sleep(delayMs);
@@ -81,6 +81,7 @@ public class ConnectionTests
         {
             using var late = new EditorClient("Late", 10121, 5500);
             using var first = new EditorClient("Proj", 10121);
+            Thread.Sleep(500);
             using var twin = new EditorClient("Proj", 10121);
             Thread.Sleep(500);
             server.SendMessage("hello");
