@@ -10,14 +10,22 @@ using Xunit;
 
 public class SinksTests
 {
-    [Fact]
-    public void EventsReachTheFieldAsColouredLinesInOrderOnUpdate()
+    /// <summary>
+    /// A controller with its field, and a logger that writes to it.
+    /// </summary>
+    static (Text, Serilog.Core.Logger) Readout()
     {
         Player.Reset(new System.IO.StringWriter());
         var readout = new GameObject("readout").AddComponent<TextFieldController>();
         Player.Fill(readout.gameObject);
         var field = (Text)typeof(TextFieldController).GetField("_field", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(readout);
-        var log = new LoggerConfiguration().WriteTo.TextField(readout).CreateLogger();
+        return (field, new LoggerConfiguration().WriteTo.TextField(readout).CreateLogger());
+    }
+
+    [Fact]
+    public void EventsReachTheFieldAsColouredLinesInOrderOnUpdate()
+    {
+        var (field, log) = Readout();
         log.Information("one");
         log.Warning("two");
         log.Error("three");
@@ -35,6 +43,26 @@ public class SinksTests
             "<color=\"#FEC107\">[WRN] two</color>",
             "<color=\"#F10000\">[ERR] three</color>"
         }, seen);
+    }
+
+    [Fact]
+    public void EventsFromManyThreadsAtOnceAllPassAndTheLastIsShown()
+    {
+        var (field, log) = Readout();
+        var threads = new List<Thread>();
+        for (var t = 0; t < 8; t++)
+        {
+            threads.Add(new Thread(() => { for (var i = 0; i < 20000; i++) log.Information("busy"); }));
+        }
+        threads.ForEach(thread => thread.Start());
+        threads.ForEach(thread => thread.Join());
+        log.Information("last");
+        for (var i = 0; i < 2000 && field.text != "<color=\"#FFFFFF\">[INF] last</color>"; i++)
+        {
+            Player.Frame(0.01f);
+            Thread.Sleep(5);
+        }
+        Assert.Equal("<color=\"#FFFFFF\">[INF] last</color>", field.text);
     }
 
     [Fact]

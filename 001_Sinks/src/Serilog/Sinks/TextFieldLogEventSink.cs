@@ -17,6 +17,11 @@ namespace Serilog.Sinks
         private readonly ITextFormatter _formatter;
         private readonly TextFieldController _field;
         private Queue<string> _queuedMessages;
+        /// <summary>
+        /// Guards the queue and the waiting flag: events arrive on any thread, and the pass runs on
+        /// a pool thread.
+        /// </summary>
+        private readonly object _lock = new object();
         private bool _waiting = false;
         /// <summary>
         /// Pause between shown lines, so each stays visible for at least this long while the queue
@@ -67,7 +72,10 @@ namespace Serilog.Sinks
 
         private void AddMessage(string s)
         {
-            _queuedMessages.Enqueue(s);
+            lock (_lock)
+            {
+                _queuedMessages.Enqueue(s);
+            }
             // While a pass is running it will pick up this message itself when it re-enters
             // ProcessQueue.
             if (!_waiting)
@@ -78,20 +86,36 @@ namespace Serilog.Sinks
 
         private async void ProcessQueue()
         {
-            if (!_waiting && _queuedMessages.Count > 0)
+            bool start;
+            lock (_lock)
             {
-                _waiting = true;
+                // Checked and set together, so only one pass runs at a time.
+                start = !_waiting && _queuedMessages.Count > 0;
+                if (start) _waiting = true;
+            }
+            if (start)
+            {
                 await Task.Run(async () =>
                 {
+                    string message;
+                    int left;
+                    lock (_lock)
+                    {
+                        message = _queuedMessages.Dequeue();
+                        left = _queuedMessages.Count;
+                    }
                     // Only the controller's pending field is set here; the label itself changes on
                     // the next frame update.
-                    _field.UpdateText(_queuedMessages.Dequeue());
-                    if (_queuedMessages.Count < maxQueueSize)
+                    _field.UpdateText(message);
+                    if (left < maxQueueSize)
                     {
                         await Task.Delay(delayTimeMs);
                     }
 
-                    _waiting = false;
+                    lock (_lock)
+                    {
+                        _waiting = false;
+                    }
                     // Recursion continues until the queue is empty, leaving _waiting false for the
                     // next AddMessage.
                     ProcessQueue();
