@@ -72,7 +72,7 @@ public class ConnectionTests
     }
 
     [Fact]
-    public void MessagesReachNamedProjectsOnlyAndADuplicateNameIsSurvived()
+    public void MessagesReachNamedProjectsOnlyAndADuplicateNameTakesTheProjectOver()
     {
         var server = new UnityWindowServer(10121);
         var connected = new System.Collections.Concurrent.ConcurrentQueue<string>();
@@ -85,11 +85,11 @@ public class ConnectionTests
             using var twin = new EditorClient("Proj", 10121);
             Thread.Sleep(500);
             server.SendMessage("hello");
-            Assert.Contains("\"data\":\"hello\"", first.Reader.ReadLine());
-            Assert.Equal(new[] { "Proj:True" }, connected.ToArray());
+            Assert.Contains("\"data\":\"hello\"", twin.Reader.ReadLine());
+            Assert.Equal(new[] { "Proj:True", "Proj:True" }, connected.ToArray());
             using var after = new EditorClient("Other", 10121);
             Thread.Sleep(500);
-            Assert.Equal(new[] { "Proj:True", "Other:True" }, connected.ToArray());
+            Assert.Equal(new[] { "Proj:True", "Proj:True", "Other:True" }, connected.ToArray());
         }
         finally
         {

@@ -28,8 +28,8 @@ public class PackageTests
         return File.Exists(path) ? File.ReadAllText(path) : "";
     }
 
-    static string Package(string id, string dependency = "com.weldaria.base") =>
-        $"{{\"name\": \"{id}\", \"displayName\": \"{id}\", \"version\": \"1.0.0\", \"vpmDependencies\": {{\"{dependency}\": \"1.0.0\"}}}}";
+    static string Package(string id, string dependency = "com.weldaria.base", string version = "1.0.0") =>
+        $"{{\"name\": \"{id}\", \"displayName\": \"{id}\", \"version\": \"{version}\", \"vpmDependencies\": {{\"{dependency}\": \"1.0.0\"}}}}";
 
     [Fact]
     public void ScreenShowsProjectAndOfficialPackages_DropdownUpdatesAndDowngrades()
@@ -62,12 +62,16 @@ public class PackageTests
     {
         using var app = new AppSession();
         app.Write("repos/official/com.x.a/1.0.0/package.json", Package("com.x.a"));
+        app.Write("repos/official/com.x.v/1.9.0/package.json", Package("com.x.v", version: "1.9.0"));
+        app.Write("repos/official/com.x.v/1.10.0/package.json", Package("com.x.v", version: "1.10.0"));
         app.Write("repos/curated/com.x.c/1.0.0/package.json", Package("com.x.c"));
         var user = Path.GetDirectoryName(app.Write("u/package.json", Package("com.x.u")));
         app.EditSettings(s => s["userPackageFolders"] = new JArray(user));
         using var server = new VendorServer("--repos", Path.Combine(app.Home, "repos"));
         var p = app.Project("P", "com.weldaria.base");
-        Assert.Contains(Row + "0/packageName: \"com.x.a\"", Enter(app, p, server));
+        var screen = Enter(app, p, server);
+        Assert.Contains(Row + "0/packageName: \"com.x.a\"", screen);
+        Assert.Contains(Row + "1/versionDropdown: [dropdown 0 \"1.10.0\"; options: 0 \"1.10.0\", 1 \"1.9.0\"]", screen);
         app.Write("repos/official/com.x.b/1.0.0/package.json", Package("com.x.b", "com.x.missing"));
         Assert.Contains(Row + "1/packageName: \"com.x.b\"", app.Do($"click {View}refreshButton", "show"));
         app.Write("repos/official/com.x.d/1.0.0/package.json", Package("com.x.d"));
@@ -99,6 +103,9 @@ public class PackageTests
         Assert.False(Has(p, "com.weldaria.udonsharp"));
         Assert.DoesNotContain("udonsharp", Read(p, "vpm-manifest.json"));
         Assert.Contains(Row + "0/addButton", screen);
+        screen = app.Do($"click {Tabs}vrcPackagesButton", $"click {Row}1/removeButton", "show");
+        Assert.False(Has(p, "com.weldaria.base"));
+        Assert.Contains(Row + "1/updateButton: [button (hidden)]", screen);
     }
 
     [Fact]

@@ -66,7 +66,7 @@ public class WidgetTests
     }
 
     [Fact]
-    public void ANotificationWithAnIconOpensAndGoesAfterFiveSecondsAndOneWithoutNeither()
+    public void ANotificationWithOrWithoutAnIconOpensAndGoesAfterFiveSeconds()
     {
         var manager = Make<NotificationManager>();
         manager.NotificationPrefab.AddComponent<Animator>();
@@ -83,12 +83,12 @@ public class WidgetTests
         Assert.Equal(("Title", "Description"), (withIcon.Title.text, withIcon.Description.text));
         Assert.NotNull(withIcon.Icon.sprite);
         Assert.Equal("open", withIcon.GetComponent<Animator>().LastTrigger);
-        Assert.Null(without.GetComponent<Animator>().LastTrigger);
+        Assert.Null(without.Icon.sprite);
+        Assert.Equal("open", without.GetComponent<Animator>().LastTrigger);
         Player.Frame(4.9f);
-        Assert.True(withIcon != null);
+        Assert.True(withIcon != null && without != null);
         Player.Frame(0.2f);
-        Assert.True(withIcon == null);
-        Assert.True(without != null);
+        Assert.True(withIcon == null && without == null);
     }
 
     [Fact]

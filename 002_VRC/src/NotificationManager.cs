@@ -19,15 +19,10 @@ public class NotificationManager : MonoBehaviour
         Notification.Title.text = Title;
         Notification.Description.text = Description;
 
-        // Without an icon, the method returns before setting the open trigger and before
-        // scheduling removal.
+        // Without an icon, the notification still opens and is removed, only with no sprite set.
         if (Icon != null)
         {
             Notification.Icon.sprite = Icon;
-        }
-        else
-        {
-            return;
         }
 
         notify.GetComponent<Animator>().SetTrigger("open");

@@ -105,10 +105,12 @@ namespace VRC.PackageManagement {
                 // Got a valid response, and now we got a valid project name
                 if (unityProjectName.Length > 0)
                 {
-                    // Dictionary.Add throws if the key already exists, so a second connection
-                    // reporting the same project name fails here. Only TimeoutException is caught
-                    // below.
-                    _unityProjectClients.Add(unityProjectName, args.IpPort);
+                    // A second connection reporting the same project name, such as a reconnect
+                    // before the old disconnect is handled, takes the name over.
+                    lock (_unityProjectClients)
+                    {
+                        _unityProjectClients[unityProjectName] = args.IpPort;
+                    }
                     // The true flag tells subscribers that this is a connect rather than a
                     // disconnect.
                     OnProjectConnected?.Invoke(new ProjectConnectedResult(true, unityProjectName));
@@ -134,12 +136,15 @@ namespace VRC.PackageManagement {
         private void ClientDisconnected(object sender, DisconnectionEventArgs args)
         {
            // The lookup goes by value because the map is keyed by project name. It is null for
-           // clients that never gave a name.
-           string projectName = _unityProjectClients.FindFirstKeyByValue(args.IpPort);
-            
-            // As long as we found the project name for the client, we can remove it
+           // clients that never gave a name, or whose name another connection took over.
+           string projectName;
+           lock (_unityProjectClients)
+           {
+               projectName = _unityProjectClients.FindFirstKeyByValue(args.IpPort);
+               // As long as we found the project name for the client, we can remove it
+               if (projectName != null) _unityProjectClients.Remove(projectName);
+           }
            if (projectName != null) {
-               _unityProjectClients.Remove(projectName);
                // The same event is used for disconnects, with isConnected set to false.
                OnProjectConnected?.Invoke(new ProjectConnectedResult(false, projectName));
            }
@@ -216,6 +221,7 @@ namespace VRC.PackageManagement {
         {
             string message = "userInput";
             // Sends only to clients that reported a project name. Unnamed connections are skipped.
+            lock (_unityProjectClients)
             foreach(string projectIpAddress in _unityProjectClients.Values)
             {
 
@@ -233,6 +239,7 @@ namespace VRC.PackageManagement {
             metadata.Add("command", "and-conquer");
 
             // Send the request to all connected unity projects
+            lock (_unityProjectClients)
             foreach(string projectIpAddress in _unityProjectClients.Values)
             {
                 if (!_server.Send(projectIpAddress, message, metadata)) Logger(Severity.Warn, "Could not send to " + projectIpAddress);

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using Semver;
 using UnityEngine;
 using UnityEngine.UI;
 using VRC.PackageManagement.Core;
@@ -125,12 +126,14 @@ namespace VRC.PackageManagement.UI
             {
                 itemBg.color = _bgDefaultColor;
                 addButton.gameObject.SetActive(true);
+                _packageInProject = null;
+                RefreshProjectVersion();
             }
 
             List<Dropdown.OptionData> versionOptions = new List<Dropdown.OptionData>();
-            // Ordered ascending and each inserted at the front, so the newest version ends up at
-            // index 0.
-            foreach (KeyValuePair<string, VRCPackageManifest> item in _versions.OrderBy((KeyValuePair<string, VRCPackageManifest> entry) => entry.Value.version))
+            // Ordered ascending by version precedence and each inserted at the front, so the newest
+            // version ends up at index 0.
+            foreach (KeyValuePair<string, VRCPackageManifest> item in _versions.OrderBy((KeyValuePair<string, VRCPackageManifest> entry) => SemVersion.Parse(entry.Value.version, SemVersionStyles.Any), SemVersion.PrecedenceComparer))
             {
                 versionOptions.Insert(0, new Dropdown.OptionData(item.Key));
             }
