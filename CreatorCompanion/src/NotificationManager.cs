@@ -8,7 +8,7 @@ public class NotificationManager : MonoBehaviour
     public GameObject NotificationPrefab;
     public string Title;
     public string Description;
-    [SerialisedField] public Sprite Icon;
+    [SerializeField] public Sprite Icon;
 
     Notification Notification;
 
