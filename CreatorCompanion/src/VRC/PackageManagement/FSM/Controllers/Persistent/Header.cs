@@ -8,7 +8,7 @@ using Serilog.Sinks.Unity3D;
 // alias Serilog.Events.LogEventLevel to Level
 using Level = Serilog.Events.LogEventLevel;
 
-using BitHeader = VRC.PackageManagement.UI.HeaderView;
+using VRC.PackageManagement.UI;
 
 
 namespace VRC.PackageManagement.FSM.Controllers.Persistent
@@ -16,13 +16,13 @@ namespace VRC.PackageManagement.FSM.Controllers.Persistent
     public class Header : StateControllerBase
     {
         //this state controller always lives, represents an FSM header that lives across view states
-        BitHeader _view;
+        HeaderView _view;
 
         /// <summary>
         /// The constructor wires all view events straight away, and they stay subscribed until the
         /// finalizer runs.
         /// </summary>
-        public Header(Settings settings, BitHeader view, StateManager.SharedData data) : base(settings, view, data)
+        public Header(Settings settings, HeaderView view, StateManager.SharedData data) : base(settings, view, data)
         {
             _view = view;
             Initialize();
