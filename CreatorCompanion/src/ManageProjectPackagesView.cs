@@ -118,11 +118,11 @@ public class ManageProjectPackagesView : StateViewBase
 
         var unityProject = new VRC.PackageManagement.UnityProject(targetProjectPath);
 
-        var project = unityProject.GetSDKType();
+        var sdkType = unityProject.GetSDKType();
         _isPreUPMProject = VRC.PackageManagement.UnityProject.IsPreUPMProject(targetProjectPath);
         
         // Pre-UPM projects and projects with no detected SDK type get no package section at all.
-        if (_isPreUPMProject || project == VRC.PackageManagement.UnityProject.ProjectSDKType.None) {
+        if (_isPreUPMProject || sdkType == VRC.PackageManagement.UnityProject.ProjectSDKType.None) {
             VRCLogger.LogInfo("Hiding Package Management for Non-VPM project");
             vrcPackagesSection.gameObject.SetActive(false);
         } else {

@@ -22,7 +22,7 @@ namespace VRC.PackageManagement {
         /// <summary>
         /// Never assigned here, so it stays false unless set elsewhere in this class.
         /// </summary>
-        private readonly bool _DebugMessages;
+        private readonly bool _debugMessages;
         private WatsonTcpServer _server = null;
 
 
@@ -65,7 +65,7 @@ namespace VRC.PackageManagement {
 
                 // set logger
                 _server.Settings.Logger = Logger;
-                _server.Settings.DebugMessages = _DebugMessages;
+                _server.Settings.DebugMessages = _debugMessages;
 
                 // configure keepalives
                 _server.Keepalive.EnableTcpKeepAlives = true;

@@ -214,12 +214,12 @@ namespace VRC.PackageManagement.UI
         {
             // The single-selection panel is limited to .exe files and opens in Program Files; a
             // cancelled dialog returns an empty array.
-            String[] path = StandaloneFileBrowser.OpenFilePanel("Find Unity Editor", Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles),"exe", false);
+            String[] paths = StandaloneFileBrowser.OpenFilePanel("Find Unity Editor", Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles),"exe", false);
 
-            if (path.Length == 0)
+            if (paths.Length == 0)
                 return;
 
-            UpdatePathIfValid(path[0]);
+            UpdatePathIfValid(paths[0]);
         }
 
         private void UpdatePathIfValid(string path)
