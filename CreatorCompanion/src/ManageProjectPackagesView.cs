@@ -139,8 +139,7 @@ public class ManageProjectPackagesView : StateViewBase
   
     void ClearPackageItems()
     {
-        var items = packageListContainer.transform;
-        foreach (Transform item in items)
+        foreach (Transform item in packageListContainer.transform)
         {
           
             var packageItem = item.GetComponent<PackageItem>();

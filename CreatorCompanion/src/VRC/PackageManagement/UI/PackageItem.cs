@@ -133,7 +133,7 @@ namespace VRC.PackageManagement.UI
             List<Dropdown.OptionData> versionOptions = new List<Dropdown.OptionData>();
             // Ordered ascending by version precedence and each inserted at the front, so the newest
             // version ends up at index 0.
-            foreach (KeyValuePair<string, VRCPackageManifest> item in _versions.OrderBy((KeyValuePair<string, VRCPackageManifest> entry) => SemVersion.Parse(entry.Value.version, SemVersionStyles.Any), SemVersion.PrecedenceComparer))
+            foreach (KeyValuePair<string, VRCPackageManifest> item in _versions.OrderBy(entry => SemVersion.Parse(entry.Value.version, SemVersionStyles.Any), SemVersion.PrecedenceComparer))
             {
                 versionOptions.Insert(0, new Dropdown.OptionData(item.Key));
             }

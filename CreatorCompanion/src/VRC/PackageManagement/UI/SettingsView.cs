@@ -246,7 +246,7 @@ namespace VRC.PackageManagement.UI
             pathList.Reverse();
             _unityEditorsDropdown.options = new System.Collections.Generic.List<Dropdown.OptionData>();
             int selectedIndex = -1;
-            for (int i = 0; i < pathList.Count(); i++)
+            for (int i = 0; i < pathList.Count; i++)
             {
                 var path = pathList[i];
                 if (UnityProject.PathIsValidUnityVersion(path))
